@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Net.Http;
 using aldeZa.Services.Api;
 
 namespace aldeZa.ViewModels;

@@ -9,14 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using aldeZa.Services.Auth;
 using aldeZa.Services.Api;
-using aldeZa.Services.Config;
 using aldeZa.Services.Flight;
-using aldeZa.Services.Phase;
-using aldeZa.Services.SimConnect;
-using aldeZa.Services.Update;
-using aldeZa.Services.AirportData;
 using aldeZa.Models;
 using Serilog;
 

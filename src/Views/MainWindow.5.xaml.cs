@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using aldeZa.Helpers;
 using aldeZa.Models;
 using aldeZa.Services;
-using aldeZa.Services.Adapters;
 using Serilog;
 
 namespace aldeZa.Views;
@@ -24,7 +23,7 @@ public partial class MainWindow : Window
     private void ShowPreFlight(BookingInfo booking, SimBriefOfp? ofp = null)
     {
         // Check if already in a flight
-        if (_flight.State == Flight.FlightState.Tracking)
+        if (_flight.State == Services.Flight.FlightState.Tracking)
         {
             MessageBox.Show("Hai già un volo in corso. Devi completarlo o annullarlo prima di iniziarne un altro.",
                 "Volo in corso", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -32,7 +31,7 @@ public partial class MainWindow : Window
         }
 
         // Abort any existing pre-flight before starting a new one
-        if (_flight.State == Flight.FlightState.PreFlight)
+        if (_flight.State == Services.Flight.FlightState.PreFlight)
         {
             // The booking is read before AbortFlight runs, because the cancel below needs the
             // abandoned booking's id and status after the flight state has been cleared.

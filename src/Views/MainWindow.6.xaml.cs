@@ -5,10 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using aldeZa.Models;
 using aldeZa.Services;
 using aldeZa.Services.Flight;
-using aldeZa.Services.PositionData;
-using aldeZa.Services.Simulators.MsfsSimConnect;
-using aldeZa.Services.Simulators.XPlane;
-using aldeZa.Utility.LookUpTables;
 using Serilog;
 
 namespace aldeZa.Views;

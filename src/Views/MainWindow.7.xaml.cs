@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using aldeZa.Models;
-using aldeZa.Messages;
 using aldeZa.Services;
 using aldeZa.ViewModels;
 using Serilog;

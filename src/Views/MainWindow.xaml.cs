@@ -11,7 +11,7 @@ using aldeZa.Services;
 using aldeZa.Services.Api;
 using aldeZa.Services.Flight;
 using aldeZa.Services.Simulator;
-using aldeZa.Utilities;
+using EventInfo = aldeZa.Models.EventInfo;
 
 namespace aldeZa.Views;
 
@@ -89,7 +89,6 @@ public partial class MainWindow : Window
     private List<FerryFlightInfo> _ferries = [];
     private int _transitRemainingSec;
     private System.Threading.CancellationTokenSource? _transferEstimateCts;
-    private MyFerryRequestItem? _selectedMyRequest;
 
     public MainWindow()
     {
