@@ -35,6 +35,18 @@ public class ChecklistServiceTests
     }
 
     [Fact]
+    public void BuiltInChecklistIsFoundFromTheSimulatorTitle()
+    {
+        var service = new ChecklistService();
+        var def = service.FindByAircraftTitle("Fenix A320 CFM - Fenix House");
+        Assert.NotNull(def);
+        Assert.Equal("Fenix A320", def.Aircraft);
+        Assert.Contains(def, service.Definitions);
+        Assert.All(def.Phases, p => Assert.NotEmpty(p.Items));
+        Assert.Contains(def.Phases, p => p.Name == "Before Takeoff");
+    }
+
+    [Fact]
     public void StateTogglesChecksAllAndResets()
     {
         var state = new ChecklistService().CreateState(new ChecklistDefinition
