@@ -9,8 +9,8 @@ using Xunit;
 namespace aldeZa.Tests;
 
 /// <summary>
-/// One frame of a scenario for the simulator stand-in (stubs/Simulator): at T seconds from start it
-/// sets the values it names, the others hold. Offsets by address with the raw value as the adapter's
+/// One frame of a scenario for the simulator stand-in (stubs/Simulator): T seconds after it starts
+/// serving it sets the values it names, the others hold. Offsets by address with the raw value as the adapter's
 /// Offset type holds it (a number, or a string for string offsets); datarefs by name.
 /// </summary>
 public sealed record SimFrame(double T,
@@ -96,7 +96,9 @@ public sealed class SimStandIn : IDisposable
     {
         var lib = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "lanrelixACARS", "lib");
         Directory.CreateDirectory(lib);
-        File.Copy(Built("StandInSimConnect"), Path.Combine(lib, "Microsoft.FlightSimulator.SimConnect.dll"), true);
+        // Copied once: overwriting a loaded assembly's file in place is not safe.
+        var dll = Path.Combine(lib, "Microsoft.FlightSimulator.SimConnect.dll");
+        if (!File.Exists(dll)) File.Copy(Built("StandInSimConnect"), dll);
     }
 
     private static string Built(string key) => typeof(SimStandIn).Assembly

@@ -27,15 +27,17 @@ public class Offset<T> : IOffset
     public Offset(string group, int address) : this(group, address, 0) { }
     public Offset(string group, int address, int length)
     {
-        Address = address;
+        _address = address;
         _length = length;
         Load(default);
         FSUIPCConnection.Register(group, this);
     }
 
+    private readonly int _address;
     private readonly int _length;
-    public int Address { get; }
     public T Value { get; private set; } = default!;
+
+    int IOffset.Address => _address;
 
     /// <summary>Decodes the served value as T; an undefined element (not served) is zeroed memory.</summary>
     void IOffset.Load(JsonElement raw) => Load(raw);

@@ -6,7 +6,7 @@
 // values of its kind. The adapters find the simulator by process name: run it under the name
 // "flightsimulator" (FSUIPC, SimConnect) or "xplane" (X-Plane).
 //
-// Scenario (JSON): { "frames": [ { "t": seconds from start,
+// Scenario (JSON): { "frames": [ { "t": seconds after it starts serving (prints "ready"),
 //   "offsets": { "0x0560": raw value as the offset's type holds it, "0x3D00": "a string" },
 //   "lvars": { "NAME": number }, "simvars": { "PLANE_LATITUDE": number, "TITLE": "a string" },
 //   "datarefs": { "sim/flightmodel/position/latitude": number } } ] }
