@@ -271,6 +271,83 @@ public partial class MainWindow : Window
         LblPfFuel.Text = "Fuel Ramp (" + unit + ")";
     }
 
+    private void BtnBeginTracking_Click(object sender, RoutedEventArgs e)
+    {
+        if (_flight.State != Services.Flight.FlightState.PreFlight) return;
+        // The button is enabled as soon as a simulator is connected; FSUIPC is still needed on
+        // MSFS before a flight can start (see the connection status line).
+        if (!_sim.IsConnected)
+        {
+            PfCheckMsg.Text = "In attesa della connessione al simulatore…";
+            return;
+        }
+        if (_sim.ActiveAdapter is Services.Simulator.SimConnectAdapter sc && !sc.IsFsuipcConnected)
+        {
+            PfCheckMsg.Text = "FSUIPC7 non connesso — installa/avvia FSUIPC7 per poter avviare il volo.";
+            return;
+        }
+
+        var network = (CmbPfNetwork.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim().ToUpperInvariant() ?? "OFFLINE";
+
+        // Aircraft type: the fleet picker (event leg without aircraft), else the allowed-types
+        // combo, else the free text field. The booked type itself is no override.
+        string? aircraftIcao;
+        if (_pfPickerActive)
+        {
+            if (CmbPfFleetAircraft.SelectedItem is not AircraftAtAirportInfo picked)
+            {
+                PfCheckMsg.Text = "Seleziona un aereo della flotta.";
+                return;
+            }
+            aircraftIcao = picked.TypeIcao;
+            if (_selectedBooking != null)
+            {
+                _selectedBooking.AircraftId = picked.Id;
+                _selectedBooking.AircraftReg = picked.Registration;
+            }
+        }
+        else if (CmbPfAircraftType.Visibility == Visibility.Visible)
+            aircraftIcao = (CmbPfAircraftType.SelectedItem as AircraftTypeInfo)?.IcaoCode;
+        else
+            aircraftIcao = TxtPfAircraftType.Text.Trim().ToUpperInvariant();
+        if (string.IsNullOrWhiteSpace(aircraftIcao) ||
+            string.Equals(aircraftIcao, _selectedBooking?.AircraftTypeIcao, StringComparison.OrdinalIgnoreCase))
+            aircraftIcao = null;
+
+        try
+        {
+            _flight.BeginTracking(network, aircraftIcao, _pfUseKg);
+        }
+        catch (Exception ex)
+        {
+            PfCheckMsg.Text = "Errore nell'avvio del tracking: " + ex.Message;
+            Log.Error(ex, "Begin tracking failed");
+            return;
+        }
+        _trackingStart = _flight.TrackingStartUtc;
+
+        var dpt = _selectedBooking?.DepartureIcao ?? "???";
+        var arr = _selectedBooking?.ArrivalIcao ?? "???";
+        FltRoute.Text = $"{dpt} → {arr}";
+        FltPhase.Text = _flight.CurrentPhase.ToString();
+
+        // A new flight starts with an empty event feed, no banners and the map counters at zero.
+        EventsPanel.Children.Clear();
+        ViolationBanner.Visibility = Visibility.Collapsed;
+        SimDisconnectBanner.Visibility = Visibility.Collapsed;
+        _lastTrackCount = 0;
+        _cachedTrackDistanceNm = 0;
+        _lastDistTrackCount = 0;
+        _hasLastRenderedTrackPoint = false;
+        _mapTrackUpdateInProgress = false;
+
+        LoadAtcScratchpadFromFlightOrSeed();
+        ShowPanel("Flight");
+        SetupMapRoute();
+        LblStatus.Text = $"Tracking avviato: {dpt} → {arr} ({network})";
+        Log.Information("Tracking started from UI: {Dep}→{Arr} on {Network}", dpt, arr, network);
+    }
+
     private async void BtnBackToDashboard_Click(object sender, RoutedEventArgs e)
     {
         // Abort any active flight
@@ -503,6 +580,33 @@ public partial class MainWindow : Window
             return;
 
         await DoBookRoute(route, selectedAircraft.Id, selectedAircraft.DisplayLabel);
+    }
+
+    /// <summary>
+    /// Books the route with the chosen aircraft, then closes the aircraft selection and reloads
+    /// the bookings; errors are shown on the route search status line.
+    /// </summary>
+    private async Task DoBookRoute(RouteSearchItem route, int aircraftId, string label)
+    {
+        try
+        {
+            LblRouteSearchStatus.Text = $"Prenotazione {route.FlightNumber} con {label}…";
+            await _api.CreateBookingAsync(new CreateBookingRequest
+            {
+                RouteId = route.Id,
+                AircraftId = aircraftId
+            });
+            PanelAircraftSelect.Visibility = Visibility.Collapsed;
+            CmbRouteAircraft.ItemsSource = null;
+            LblRouteSearchStatus.Text = $"✅ Prenotato {route.FlightNumber} ({route.DepartureIcao} → {route.ArrivalIcao}) con {label}";
+            LblStatus.Text = $"Volo {route.FlightNumber} prenotato.";
+            await LoadBookings();
+        }
+        catch (Exception ex)
+        {
+            LblRouteSearchStatus.Text = "Errore nella prenotazione: " + ex.Message;
+            Log.Error(ex, "Route booking failed for route {RouteId} aircraft {AircraftId}", route.Id, aircraftId);
+        }
     }
 
     private void BtnCancelAircraftSelect_Click(object sender, RoutedEventArgs e)
