@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         LblPfFuel.Text = "Fuel Ramp (" + unit + ")";
     }
 
-    private void BtnBeginTracking_Click(object sender, RoutedEventArgs e)
+    private async void BtnBeginTracking_Click(object sender, RoutedEventArgs e)
     {
         if (_flight.State != Services.Flight.FlightState.PreFlight) return;
         // The button is enabled as soon as a simulator is connected; FSUIPC is still needed on
@@ -302,6 +302,20 @@ public partial class MainWindow : Window
             aircraftIcao = picked.TypeIcao;
             if (_selectedBooking != null)
             {
+                // A real (not virtual) pick is attached to the booking on the portal first.
+                if (!_pfPickerIsVirtual)
+                {
+                    try
+                    {
+                        await _api.AssignAircraftToBookingAsync(_selectedBooking.Id, picked.Id);
+                    }
+                    catch (Exception ex)
+                    {
+                        PfCheckMsg.Text = "Errore nell'assegnazione dell'aereo: " + ex.Message;
+                        Log.Warning(ex, "Assigning aircraft {AircraftId} to booking {BookingId} failed", picked.Id, _selectedBooking.Id);
+                        return;
+                    }
+                }
                 _selectedBooking.AircraftId = picked.Id;
                 _selectedBooking.AircraftReg = picked.Registration;
             }
