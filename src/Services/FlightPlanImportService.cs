@@ -334,7 +334,7 @@ public static class FlightPlanImportService
         return negative ? -result : result;
     }
 
-    private static double HaversineNm(double lat1, double lon1, double lat2, double lon2)
+    internal static double HaversineNm(double lat1, double lon1, double lat2, double lon2)
     {
         // The mean Earth radius expressed in nautical miles makes the result come out in NM
         // directly.

@@ -340,24 +340,8 @@ public partial class MainWindow : Window
         }
         _trackingStart = _flight.TrackingStartUtc;
 
-        var dpt = _selectedBooking?.DepartureIcao ?? "???";
-        var arr = _selectedBooking?.ArrivalIcao ?? "???";
-        FltRoute.Text = $"{dpt} → {arr}";
         FltPhase.Text = _flight.CurrentPhase.ToString();
-
-        // A new flight starts with an empty event feed, no banners and the map counters at zero.
-        EventsPanel.Children.Clear();
-        ViolationBanner.Visibility = Visibility.Collapsed;
-        SimDisconnectBanner.Visibility = Visibility.Collapsed;
-        _lastTrackCount = 0;
-        _cachedTrackDistanceNm = 0;
-        _lastDistTrackCount = 0;
-        _hasLastRenderedTrackPoint = false;
-        _mapTrackUpdateInProgress = false;
-
-        LoadAtcScratchpadFromFlightOrSeed();
-        ShowPanel("Flight");
-        SetupMapRoute();
+        var (dpt, arr) = ShowFlightMonitor();
         LblStatus.Text = $"Tracking avviato: {dpt} → {arr} ({network})";
         Log.Information("Tracking started from UI: {Dep}→{Arr} on {Network}", dpt, arr, network);
     }

@@ -47,31 +47,7 @@ public partial class MainWindow
             if (_currentOfp is not null && !string.IsNullOrWhiteSpace(_currentOfp.WeightsUnit))
                 _pfUseKg = _currentOfp.WeightsUnit == "kgs";
 
-            // When no booking was restored, "???" fills in for the missing airports, so the route
-            // label and status text still render.
-            var dpt = _selectedBooking?.DepartureIcao ?? "???";
-            var arr = _selectedBooking?.ArrivalIcao ?? "???";
-            FltRoute.Text = $"{dpt} → {arr}";
-
-            // Rebuild state for a fresh resumed monitoring window. Old event feed,
-            // banners and map tracking start must not carry over from the pre-recovery session.
-            EventsPanel.Children.Clear();
-            ViolationBanner.Visibility = Visibility.Collapsed;
-            SimDisconnectBanner.Visibility = Visibility.Collapsed;
-            // These counters track how much of the track log has already been drawn and measured.
-            // They are reset to zero so the map and distance rebuild from the restored log instead
-            // of skipping its points.
-            _lastTrackCount = 0;
-            _cachedTrackDistanceNm = 0;
-            _lastDistTrackCount = 0;
-            _hasLastRenderedTrackPoint = false;
-            // Clears any update flag left set by the interrupted session, so map track updates are
-            // not blocked from the start.
-            _mapTrackUpdateInProgress = false;
-
-            LoadAtcScratchpadFromFlightOrSeed();
-            ShowPanel("Flight");
-            SetupMapRoute();
+            var (dpt, arr) = ShowFlightMonitor();
             LblStatus.Text = $"Volo ripreso: {dpt} → {arr} ({_flight.TrackLog.Count} punti recuperati)";
             Log.Information("Flight resumed from UI: {Dep}→{Arr}", dpt, arr);
         }
@@ -79,6 +55,40 @@ public partial class MainWindow
         {
             LblStatus.Text = "Nessun volo da recuperare";
         }
+    }
+
+    /// <summary>
+    /// Opens the Flight panel for a tracked flight, new or resumed: route label, a clean event
+    /// feed and banners, map counters at zero, scratchpad and map route.
+    /// </summary>
+    private (string Dep, string Arr) ShowFlightMonitor()
+    {
+        // When no booking was restored, "???" fills in for the missing airports, so the route
+        // label and status text still render.
+        var dpt = _selectedBooking?.DepartureIcao ?? "???";
+        var arr = _selectedBooking?.ArrivalIcao ?? "???";
+        FltRoute.Text = $"{dpt} → {arr}";
+
+        // Rebuild state for a fresh resumed monitoring window. Old event feed,
+        // banners and map tracking start must not carry over from the pre-recovery session.
+        EventsPanel.Children.Clear();
+        ViolationBanner.Visibility = Visibility.Collapsed;
+        SimDisconnectBanner.Visibility = Visibility.Collapsed;
+        // These counters track how much of the track log has already been drawn and measured.
+        // They are reset to zero so the map and distance rebuild from the restored log instead
+        // of skipping its points.
+        _lastTrackCount = 0;
+        _cachedTrackDistanceNm = 0;
+        _lastDistTrackCount = 0;
+        _hasLastRenderedTrackPoint = false;
+        // Clears any update flag left set by the interrupted session, so map track updates are
+        // not blocked from the start.
+        _mapTrackUpdateInProgress = false;
+
+        LoadAtcScratchpadFromFlightOrSeed();
+        ShowPanel("Flight");
+        SetupMapRoute();
+        return (dpt, arr);
     }
 
     /// <summary>

@@ -270,7 +270,7 @@ public class FlightManager
         var fuelEnd = d?.FuelTotalWeightLbs ?? (_track.Points.Count > 0 ? _track.Points[^1].FuelTotalLbs : FuelStartLbs);
         double flown = 0;
         for (int i = 1; i < _track.Points.Count; i++)
-            flown += HaversineNm(_track.Points[i - 1].Latitude, _track.Points[i - 1].Longitude,
+            flown += FlightPlanImportService.HaversineNm(_track.Points[i - 1].Latitude, _track.Points[i - 1].Longitude,
                                  _track.Points[i].Latitude, _track.Points[i].Longitude);
 
         return new PirepSubmission
@@ -591,7 +591,7 @@ public class FlightManager
         if (now - _lastLiveUtc < LiveUpdateInterval || !_portal.IsCompleted) return;
         _lastLiveUtc = now;
         double? remaining = PlanData is { ArrivalLat: { } aLat, ArrivalLon: { } aLon }
-            ? Math.Round(HaversineNm(d.Latitude, d.Longitude, aLat, aLon), 1) : null;
+            ? Math.Round(FlightPlanImportService.HaversineNm(d.Latitude, d.Longitude, aLat, aLon), 1) : null;
         var update = new LiveUpdateRequest
         {
             Lat = d.Latitude,
@@ -708,16 +708,4 @@ public class FlightManager
         values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "";
 
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
-
-    private static double HaversineNm(double lat1, double lon1, double lat2, double lon2)
-    {
-        const double R = 3440.065; // Earth radius in NM
-        const double toRad = Math.PI / 180.0;
-        double dLat = (lat2 - lat1) * toRad;
-        double dLon = (lon2 - lon1) * toRad;
-        double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) +
-                   Math.Cos(lat1 * toRad) * Math.Cos(lat2 * toRad) *
-                   Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-        return R * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
-    }
 }
