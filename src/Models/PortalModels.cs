@@ -49,7 +49,6 @@ public class EventInfo
     public string Name { get; set; } = "";
     public string? Description { get; set; }
     public string Type { get; set; } = "";
-    public string Status { get; set; } = "";
     public List<EventLegInfo>? Legs { get; set; }
     public EventRegistrationInfo? Registration { get; set; }
     /// <summary>Set by the window from the registration, shown in the lists.</summary>
@@ -118,7 +117,6 @@ public class PirepListItem
 
 public class PirepDetail
 {
-    public int Id { get; set; }
     public string FlightId { get; set; } = "";
     public string FlightNumber { get; set; } = "";
     public string DepartureIcao { get; set; } = "";
@@ -170,15 +168,9 @@ public class PirepDetail
     public string DisplayFlightTime => PirepFormat.Minutes(FlightTimeMinutes);
 }
 
+/// <summary>A point of a filed PIREP's track; nothing reads its fields yet.</summary>
 public class PirepTrackEntry
 {
-    public double Lat { get; set; }
-    public double Lon { get; set; }
-    public int Alt { get; set; }
-    public double Hdg { get; set; }
-    public int Gs { get; set; }
-    public string Timestamp { get; set; } = "";
-    public string Phase { get; set; } = "";
 }
 
 /// <summary>A route search result as the route list shows it (built from RouteInfo).</summary>
