@@ -85,6 +85,8 @@ public partial class App : Application
         // Security watchdog.
         _appCts = new CancellationTokenSource();
         SecurityGuard.StartWatchdog(_appCts.Token);
+
+        new Views.MainWindow().Show();
     }
 
     private static void ConfigureServices(IServiceCollection services)
