@@ -186,11 +186,16 @@ public class SimulatorStandInTests
         Assert.Equal((Title, "B738"), (fd.AircraftTitle, fd.AircraftIcaoType));
     }
 
-    [Fact]
-    public async Task Losing_the_simulator_ends_polling_and_reports_once()
+    [Theory]
+    [InlineData("fsuipc")]
+    [InlineData("simconnect")]
+    public async Task Losing_the_simulator_ends_polling_and_reports_once(string served)
     {
-        using var rig = new Rig("flightsimulator", new SimFrame(0, Offsets: new() { [0x3D00] = Title }));
+        using var rig = new Rig("flightsimulator", served == "fsuipc"
+            ? new SimFrame(0, Offsets: new() { [0x3D00] = Title })
+            : new SimFrame(0, Simvars: new() { ["TITLE"] = Title }));
         Assert.True(await rig.Manager.TryConnectAsync());
+        Assert.Equal(served, rig.Manager.ConnectionTypeName);
         Assert.NotNull(rig.Manager.Poll());
 
         rig.Sim.Stop();

@@ -139,7 +139,7 @@ public class SimConnectAdapter : ISimulatorAdapter
                 var val = req.get(name);
                 return val != null ? Convert.ToDouble(val) : fallback;
             }
-            catch { return fallback; }
+            catch (Exception ex) when (ex is not COMException) { return fallback; }
         }
 
         var d = new FlightData
