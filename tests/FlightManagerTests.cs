@@ -29,7 +29,7 @@ public class FlightManagerTests
         [0x02BC] = (int)(ias * 128), [0x02B4] = (int)(ias / 1.94384 * 65536), [0x02C8] = (int)Math.Round(vs / 196.85 * 256),
         [0x0AEC] = 2, [0x0894] = engines ? 1 : 0, [0x092C] = engines ? 1 : 0,
         [0x0898] = (int)(engines ? n1 / 100 * 16384 : 0), [0x0918] = engines ? 1500.0 : 0.0, [0x09B0] = engines ? 1500.0 : 0.0,
-        [0x0B7C] = (int)(fuel * 8388608), [0x0B64] = 1000, [0x0AF4] = 1715, [0x30C0] = 150000.0,
+        [0x0B7C] = (int)(fuel * 8388608), [0x0B80] = 1000, [0x0AF4] = 1715, [0x30C0] = 150000.0,
         [0x0BEC] = gear ? 16383 : 0, [0x0BDC] = (int)(flaps / 100 * 16383), [0x0BE0] = 4,
         [0x0D0C] = lights, [0x0366] = ground ? 1 : 0, [0x0BC8] = brake ? 32767 : 0,
         [0x0C1A] = 256, [0x11BA] = (int)(g * 625), [0x030C] = touchdown,

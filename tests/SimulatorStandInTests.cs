@@ -60,15 +60,19 @@ public class SimulatorStandInTests
                 [0x0560] = latRaw, [0x0568] = lonRaw,
                 [0x0570] = 1000L << 32,            // 1000 m MSL
                 [0x0020] = 200 * 256,              // ground 200 m
-                [0x3324] = 3300,                   // pressure altitude ft
+                [0x3324] = 3300,                   // altimeter reading ft
+                [0x34B0] = 1000.0,                 // pressure altitude m
                 [0x0580] = hdgRaw, [0x02A0] = magVarRaw,
                 [0x02BC] = 250 * 128,              // IAS kts
+                [0x02B8] = 280 * 128,              // TAS kts
                 [0x02B4] = 130 * 65536,            // GS m/s
                 [0x02C8] = -5 * 256,               // VS m/s
                 [0x0894] = 1,                      // engine 1 combustion
                 [0x0D0C] = 0x16,                   // beacon, landing, strobe
                 [0x0366] = 1, [0x030C] = -768,     // on ground, touchdown -3 m/s
                 [0x0BC8] = 0,
+                [0x07CC] = 16384,                  // AP heading 90°
+                [0x07D4] = 3048 * 65536,           // AP altitude 3048 m
                 [0x3D00] = Title, [0x0608] = "B738",
             },
             Lvars: new() { ["FSLA320_ParkBrake"] = 1 },
@@ -83,11 +87,13 @@ public class SimulatorStandInTests
         Assert.Equal(9.25, fd.Longitude, 6);
         Assert.Equal(1000 * 3.28084, fd.AltitudeFt, 6);
         Assert.Equal(800 * 3.28084, fd.AltitudeAglFt, 6);
-        Assert.Equal(3300, fd.PressureAltitudeFt);
+        Assert.Equal(3300, fd.IndicatedAltitudeFt);
+        Assert.Equal(1000 * 3.28084, fd.PressureAltitudeFt, 6);
+        Assert.Equal((90.0, 3048 * 3.28084), (fd.AutopilotHeading, fd.AutopilotAltitude));
         double hdgTrue = hdgRaw * 360.0 / 0x100000000L;
         Assert.Equal(hdgTrue, fd.HeadingTrue, 6);
         Assert.Equal(hdgTrue - magVarRaw * 360.0 / 65536.0 + 360.0, fd.HeadingMagnetic, 6);
-        Assert.Equal(250, fd.IndicatedAirspeedKts, 6);
+        Assert.Equal((250.0, 280.0), (fd.IndicatedAirspeedKts, fd.TrueAirspeedKts));
         Assert.Equal(130 * 1.94384, fd.GroundSpeedKts, 6);
         Assert.Equal(-5 * 196.85, fd.VerticalSpeedFpm, 6);
         Assert.Equal((false, true, true, false, true),
@@ -96,6 +102,44 @@ public class SimulatorStandInTests
         Assert.Equal(-590, fd.TouchdownVsFpm);                 // truncated toward zero
         Assert.True(fd.ParkingBrake);                          // only the A320 brake LVAR says so
         Assert.Equal((Title, "B738"), (fd.AircraftTitle, fd.AircraftIcaoType));
+    }
+
+    [Theory]
+    [InlineData("IniBuilds A300-600R", "INI")]
+    [InlineData("IniBuilds A310-300", "A310")]
+    public async Task Fsuipc_reads_the_light_switches_of_an_addon_profile(string title, string prefix)
+    {
+        // Taxi on dim and nav on flash (position 2) are lit; position 1 of these switches is off.
+        using var rig = new Rig("flightsimulator", new SimFrame(0,
+            Offsets: new() { [0x3D00] = title, [0x0D0C] = 0 },
+            Lvars: new()
+            {
+                [prefix + "_BEACON_LIGHT_SWITCH"] = 1, [prefix + "_POTENTIOMETER_24"] = 1,
+                [prefix + "_TAXI_LIGHTS_SWITCH"] = 2, [prefix + "_NAV_LOGO_LIGHT_SWITCH"] = 2,
+            }));
+        Assert.True(await rig.Manager.TryConnectAsync());
+
+        var fd = rig.Manager.Poll()!;
+        Assert.Equal((true, false, true, true), (fd.LightBeacon, fd.LightStrobe, fd.LightTaxi, fd.LightNav));
+    }
+
+    [Fact]
+    public async Task Fsuipc_polls_once_a_second_after_reconnecting()
+    {
+        var frame = new SimFrame(0, Offsets: new() { [0x3D00] = Title });
+        using var rig = new Rig("flightsimulator", frame);
+        Assert.True(await rig.Manager.TryConnectAsync());
+        rig.Sim.Stop();
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (rig.Fsuipc.IsConnected && DateTime.UtcNow < until) Thread.Sleep(100);
+        Assert.False(rig.Fsuipc.IsConnected);                  // a timer tick met the lost link
+
+        using var again = SimStandIn.Start("flightsimulator", frame);
+        Assert.True(await rig.Manager.TryConnectAsync());
+        int ticks = 0;
+        rig.Fsuipc.FlightDataUpdated += _ => Interlocked.Increment(ref ticks);
+        Thread.Sleep(3500);
+        Assert.InRange(ticks, 2, 4);                           // one poll timer, not two
     }
 
     [Fact]

@@ -46,7 +46,8 @@ public class SimBriefService
                 PropertyNameCaseInsensitive = true,
                 NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
             };
-            var root = JsonDocument.Parse(json).RootElement;
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
 
             // Check fetch status
             if (root.TryGetProperty("fetch", out var fetchEl) &&

@@ -71,7 +71,7 @@ public class Offset<T> : IOffset
 public class PayloadServices
 {
     private static readonly (int Level, int Capacity)[] Tanks =
-        [(0x0B74, 0x0B60), (0x0B7C, 0x0B64), (0x0B88, 0x0B70), (0x0B94, 0x0B68), (0x0BA0, 0x0B6C)];
+        [(0x0B74, 0x0B78), (0x0B7C, 0x0B80), (0x0B84, 0x0B88), (0x0B94, 0x0B98), (0x0B9C, 0x0BA0)];
     private const int FuelWeightPerGallon = 0x0AF4; // lbs × 256
 
     public double FuelWeightLbs { get; private set; }

@@ -57,9 +57,10 @@ public class ApiService : IDisposable
 
         _http = new HttpClient(handler)
         {
-            // kurz wie alle anderen Calls: sonst stalled der sequenziell laufende
-            // Startup unendlich wenn die erste API-Anfrage nie antwortet.
-            Timeout = RequestTimeout
+            // Kein client-weites Limit: jeder Call setzt sein eigenes (RequestTimeout, PIREP 60 s),
+            // sonst stalled der sequenziell laufende Startup unendlich wenn die erste
+            // API-Anfrage nie antwortet.
+            Timeout = Timeout.InfiniteTimeSpan
         };
         _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("fenreRix-Client/1.0");
@@ -183,7 +184,7 @@ public class ApiService : IDisposable
         _tokenExpiresAt = DateTime.MinValue;
         PilotId = null;
         // The base URL, LastRules and the offline queue survive logout. Queued posts are held back
-        // only because IsAuthenticated turns false.
+        // because IsAuthenticated turns false, and are sent only if the same pilot logs in again.
         _http.DefaultRequestHeaders.Authorization = null;
     }
 
@@ -368,7 +369,7 @@ public class ApiService : IDisposable
     {
         try
         {
-            // A timeout of null means only the client-wide 15 s limit applies to each attempt.
+            // A timeout of null means the 15 s RequestTimeout applies to each attempt.
             var r = await PostWithRetryAsync<LiveUpdateResponse>("/live/update", req, timeout: null);
             _isOnline = true;
             return new LiveUpdateOutcome(r.Updated, null);
@@ -439,8 +440,7 @@ public class ApiService : IDisposable
             pirep.Events?.Count ?? 0,
             pirep.IdempotencyKey);
 
-        // PIREPs get 60 s per attempt. Requests that pass no timeout rely only on the 15 s
-        // client-wide timeout.
+        // PIREPs get 60 s per attempt. Requests that pass no timeout get the 15 s RequestTimeout.
         return await PostWithRetryAsync<PirepResponse>("/pireps", pirep, timeout: TimeSpan.FromSeconds(60));
     }
 
@@ -502,7 +502,8 @@ public class ApiService : IDisposable
         {
             // This uses the client directly, with no token check and no auth handling, so it also
             // works before login.
-            using var resp = await _http.GetAsync(Url("/client/version"));
+            using var cts = new CancellationTokenSource(RequestTimeout);
+            using var resp = await _http.GetAsync(Url("/client/version"), cts.Token);
             resp.EnsureSuccessStatusCode();
             var json = await resp.Content.ReadAsStringAsync();
             return JsonSerializer.Deserialize<ClientVersionInfo>(json, _jsonOpts);
@@ -562,18 +563,23 @@ public class ApiService : IDisposable
     public void EnqueuePost(string endpoint, object body)
     {
         // Limit queue to 50 items to prevent memory issues during prolonged outages
-        while (_offlineQueue.Count >= 50)
-            _offlineQueue.TryDequeue(out _);
+        lock (_offlineQueue)
+            while (_offlineQueue.Count >= 50)
+                _offlineQueue.TryDequeue(out _);
 
         // Capture body as JSON string to enforce immutability — prevents race conditions
         // if the original object is mutated later
         var jsonSnapshot = System.Text.Json.JsonSerializer.Serialize(body, _jsonOpts);
+        var pilotId = PilotId;
         _offlineQueue.Enqueue(async () =>
         {
+            // Another pilot's post is dropped, never sent under the token of the one logged in now.
+            if (PilotId != pilotId) return;
             // Queued posts carry no signature headers, unlike posts that go through PostAsync.
             var content = new StringContent(jsonSnapshot, Encoding.UTF8, "application/json");
             await EnsureTokenAsync();
-            using var resp = await _http.PostAsync(Url(endpoint), content);
+            using var cts = new CancellationTokenSource(RequestTimeout);
+            using var resp = await _http.PostAsync(Url(endpoint), content, cts.Token);
             resp.EnsureSuccessStatusCode();
         });
     }
@@ -593,15 +599,20 @@ public class ApiService : IDisposable
         {
             var flushed = 0;
             // Peek, run, then dequeue keeps a failed entry at the head for the next tick and keeps
-            // the original order. The catch stops the loop, so a permanently failing entry blocks
-            // everything queued behind it.
+            // the original order. An entry the server refuses for good (4xx) is dropped; any other
+            // failure stops the loop. Only the entry that ran is dequeued, even if EnqueuePost
+            // dropped it at capacity meanwhile.
             while (_offlineQueue.TryPeek(out var retry))
             {
                 try
                 {
                     await retry();
-                    _offlineQueue.TryDequeue(out _);
+                    DequeueIfHead(retry);
                     flushed++;
+                }
+                catch (HttpRequestException ex) when (IsClientError(ex))
+                {
+                    DequeueIfHead(retry);
                 }
                 catch
                 {
@@ -615,6 +626,13 @@ public class ApiService : IDisposable
         {
             Interlocked.Exchange(ref _flushing, 0);
         }
+    }
+
+    private void DequeueIfHead(Func<Task> entry)
+    {
+        lock (_offlineQueue)
+            if (_offlineQueue.TryPeek(out var head) && head == entry)
+                _offlineQueue.TryDequeue(out _);
     }
 
     private async Task EnsureTokenAsync()
@@ -641,7 +659,7 @@ public class ApiService : IDisposable
     private string Url(string endpoint) => _baseUrl + ApiPrefix + endpoint;
 
     /// <summary>
-    /// Standard-Timeout fuer alle Requests (HttpClient.Timeout).
+    /// Standard-Timeout fuer alle Requests ohne eigenes Limit.
     /// </summary>
     static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
 
@@ -661,7 +679,8 @@ public class ApiService : IDisposable
     private async Task<T> GetAsync<T>(string endpoint) where T : new()
     {
         await EnsureTokenAsync();
-        using var resp = await _http.GetAsync(Url(endpoint));
+        using var cts = new CancellationTokenSource(RequestTimeout);
+        using var resp = await _http.GetAsync(Url(endpoint), cts.Token);
         if (!resp.IsSuccessStatusCode)
         {
             var body = await resp.Content.ReadAsStringAsync();
@@ -693,14 +712,14 @@ public class ApiService : IDisposable
         HttpResponseMessage resp;
         if (timeout is { } t)
         {
-            // This token only applies a per-call timeout. The client-wide RequestTimeout still
-            // applies, so the effective limit is the shorter of the two.
+            // This token sets the per-call timeout in place of RequestTimeout.
             using var cts = new CancellationTokenSource(t);
             resp = await _http.PostAsync(Url(endpoint), content, cts.Token);
         }
         else
         {
-            resp = await _http.PostAsync(Url(endpoint), content);
+            using var cts = new CancellationTokenSource(RequestTimeout);
+            resp = await _http.PostAsync(Url(endpoint), content, cts.Token);
         }
         using (resp)
         {
@@ -772,7 +791,8 @@ public class ApiService : IDisposable
     private async Task DeleteAsync(string endpoint)
     {
         await EnsureTokenAsync();
-        using var resp = await _http.DeleteAsync(Url(endpoint));
+        using var cts = new CancellationTokenSource(RequestTimeout);
+        using var resp = await _http.DeleteAsync(Url(endpoint), cts.Token);
         // Unlike GET and POST, the server's error message is not extracted here. The exception
         // carries only the status.
         resp.EnsureSuccessStatusCode();

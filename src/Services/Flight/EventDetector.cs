@@ -168,7 +168,7 @@ public class EventDetector
 
         // Sim rate change
         if (Math.Abs(_prev.SimRate - current.SimRate) > 0.01)
-            Emit(FlightEventType.SimRateChange, current, phase, value: current.SimRate.ToString("F0"));
+            Emit(FlightEventType.SimRateChange, current, phase, value: current.SimRate.ToString("F2"));
 
         // Pause
         if (!_prev.Paused && current.Paused)

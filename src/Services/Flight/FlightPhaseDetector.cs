@@ -213,7 +213,11 @@ public class FlightPhaseDetector
         // Below 10000 ft AGL, Approach is entered at once with no tick streak, before any climb or
         // cruise check.
         if (d.AltitudeAglFt < ApproachAglThreshold)
+        {
+            _descentToClimbTicks = 0;
+            _descentToCruiseTicks = 0;
             return FlightPhase.Approach;
+        }
 
         // Going back up
         if (d.VerticalSpeedFpm > ClimbVsThreshold && d.AltitudeAglFt > ApproachAglThreshold)

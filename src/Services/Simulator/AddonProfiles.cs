@@ -109,6 +109,11 @@ public static class AddonProfiles
     /// off; a reading of 1.9995 still counts as on because of the 0.001 tolerance.
     /// </summary>
     private static readonly Func<double, bool> Eq2 = v => Math.Abs(v - 2.0) < 0.001;
+    /// <summary>
+    /// NotOne is for a three-position switch whose middle position 1 is off, so both 0 and 2 (such
+    /// as steady and flash, or bright and dim) read as lit.
+    /// </summary>
+    private static readonly Func<double, bool> NotOne = v => Math.Abs(v - 1.0) >= 0.001;
 
     /// <summary>
     /// Order matters: Detect and DetectByLvarProbe both return the first profile that matches, so
@@ -154,11 +159,11 @@ public static class AddonProfiles
             TitlePatterns = new[] { "IniBuilds A300", "INI A300", "A300-600" },
             ProbeLvar     = "INI_BEACON_LIGHT_SWITCH",
             Beacon        = L("INI_BEACON_LIGHT_SWITCH",        On),
-            Strobe        = L("INI_POTENTIOMETER_24",           v => v < 1.5),    // 0=AUTO, 1=OFF
+            Strobe        = L("INI_POTENTIOMETER_24",           NotOne),          // 0=AUTO, 1=OFF
             LandingL      = L("INI_LANDING_LIGHT_L_SWITCH",     Eq0),             // 0=AUTO, 1=ON, 2=RETR
             LandingR      = L("INI_LANDING_LIGHT_R_SWITCH",     Eq0),
-            Taxi          = L("INI_TAXI_LIGHTS_SWITCH",         v => v < 1.5),    // 0=BRIGHT, 1=OFF, 2=DIM
-            Nav           = L("INI_NAV_LOGO_LIGHT_SWITCH",      v => v < 1.5),    // 0=STEADY, 1=OFF, 2=FLASH
+            Taxi          = L("INI_TAXI_LIGHTS_SWITCH",         NotOne),          // 0=BRIGHT, 1=OFF, 2=DIM
+            Nav           = L("INI_NAV_LOGO_LIGHT_SWITCH",      NotOne),          // 0=STEADY, 1=OFF, 2=FLASH
             ParkingBrake  = null,
         },
         // ─── IniBuilds A310 ────────────────────────────────────────────
@@ -168,11 +173,11 @@ public static class AddonProfiles
             TitlePatterns = new[] { "IniBuilds A310", "INI A310", "A310" },
             ProbeLvar     = "A310_BEACON_LIGHT_SWITCH",
             Beacon        = L("A310_BEACON_LIGHT_SWITCH",       On),
-            Strobe        = L("A310_POTENTIOMETER_24",          v => v < 1.5),
+            Strobe        = L("A310_POTENTIOMETER_24",          NotOne),
             LandingL      = L("A310_LANDING_LIGHT_L_SWITCH",    Eq0),
             LandingR      = L("A310_LANDING_LIGHT_R_SWITCH",    Eq0),
-            Taxi          = L("A310_TAXI_LIGHTS_SWITCH",        v => v < 1.5),
-            Nav           = L("A310_NAV_LOGO_LIGHT_SWITCH",     v => v < 1.5),
+            Taxi          = L("A310_TAXI_LIGHTS_SWITCH",        NotOne),
+            Nav           = L("A310_NAV_LOGO_LIGHT_SWITCH",     NotOne),
             ParkingBrake  = null,
         },
         // ─── IniBuilds A350 — single switch per light. ─────────────────

@@ -16,6 +16,7 @@ public class FsuipcAdapter : ISimulatorAdapter
 
     private bool _connected;
     private System.Timers.Timer? _pollTimer;
+    private readonly object _pollLock = new();
     private string? _lastAircraftTitle;
     private AddonLightProfile? _addonProfile;
 
@@ -23,11 +24,13 @@ public class FsuipcAdapter : ISimulatorAdapter
     private readonly Offset<long> _lat = new(0x0560);           // Latitude (× 90 / (10001750 × 65536 × 65536))
     private readonly Offset<long> _lon = new(0x0568);           // Longitude (deg × 360 / (1<<64))
     private readonly Offset<long> _altMsl = new(0x0570);        // Altitude MSL (metres × 65536 × 65536)
-    private readonly Offset<int>  _indicatedAlt = new(0x3324);  // Pressure altitude (feet, raw)
+    private readonly Offset<int>  _indicatedAlt = new(0x3324);  // Altimeter reading (feet)
+    private readonly Offset<double> _pressureAlt = new(0x34B0); // Pressure altitude (metres)
     private readonly Offset<int>  _groundAlt = new(0x0020);     // Ground altitude (metres × 256)
     private readonly Offset<uint> _hdgTrue = new(0x0580);       // True heading
     private readonly Offset<short> _magVar = new(0x02A0);       // Magnetic variation (360 × actual / 65536)
     private readonly Offset<int>  _ias = new(0x02BC);           // IAS (knots × 128)
+    private readonly Offset<int>  _tas = new(0x02B8);           // TAS (knots × 128)
     private readonly Offset<int>  _gs = new(0x02B4);            // Ground speed (m/s × 65536)
     private readonly Offset<int>  _vs = new(0x02C8);            // Vertical speed (m/s × 256)
     private readonly Offset<ushort> _mach = new(0x11C6);        // Mach (×20480)
@@ -44,14 +47,14 @@ public class FsuipcAdapter : ISimulatorAdapter
     private readonly Offset<int> _fuelWtGal = new(0x0AF4);      // Fuel weight per gallon (lbs × 256)
     private readonly Offset<int> _tankCenter = new(0x0B74);     // Center tank level
     private readonly Offset<int> _tankLeftMain = new(0x0B7C);   // Left main tank level
-    private readonly Offset<int> _tankRightMain = new(0x0B88);  // Right main tank level
-    private readonly Offset<int> _tankLeftAux = new(0x0B94);    // Left aux tank level
-    private readonly Offset<int> _tankRightAux = new(0x0BA0);   // Right aux tank level
-    private readonly Offset<int> _capCenter = new(0x0B60);      // Center tank capacity
-    private readonly Offset<int> _capLeftMain = new(0x0B64);    // Left main capacity
-    private readonly Offset<int> _capRightMain = new(0x0B70);   // Right main capacity
-    private readonly Offset<int> _capLeftAux = new(0x0B68);     // Left aux capacity
-    private readonly Offset<int> _capRightAux = new(0x0B6C);    // Right aux capacity
+    private readonly Offset<int> _tankRightMain = new(0x0B94);  // Right main tank level
+    private readonly Offset<int> _tankLeftAux = new(0x0B84);    // Left aux tank level
+    private readonly Offset<int> _tankRightAux = new(0x0B9C);   // Right aux tank level
+    private readonly Offset<int> _capCenter = new(0x0B78);      // Center tank capacity
+    private readonly Offset<int> _capLeftMain = new(0x0B80);    // Left main capacity
+    private readonly Offset<int> _capRightMain = new(0x0B98);   // Right main capacity
+    private readonly Offset<int> _capLeftAux = new(0x0B88);     // Left aux capacity
+    private readonly Offset<int> _capRightAux = new(0x0BA0);    // Right aux capacity
     private readonly Offset<double> _eng1FuelFlow = new(0x0918); // Engine 1 fuel flow
     private readonly Offset<double> _eng2FuelFlow = new(0x09B0); // Engine 2 fuel flow
     private readonly Offset<double> _eng3FuelFlow = new(0x0A48); // Engine 3 fuel flow
@@ -62,8 +65,8 @@ public class FsuipcAdapter : ISimulatorAdapter
     private readonly Offset<int> _spoilerHdl = new(0x0BD0);    // Spoiler handle position
     private readonly Offset<ushort> _lights = new(0x0D0C);      // Lights bitmask
     private readonly Offset<int> _apMaster = new(0x07BC);       // AP master switch
-    private readonly Offset<ushort> _apHeading = new(0x07CC);   // AP heading bug (degrees)
-    private readonly Offset<int> _apAlt = new(0x07D4);          // AP altitude (× 65536 feet)
+    private readonly Offset<ushort> _apHeading = new(0x07CC);   // AP heading bug (degrees × 65536/360)
+    private readonly Offset<int> _apAlt = new(0x07D4);          // AP altitude (metres × 65536)
     private readonly Offset<short> _onGround = new(0x0366);     // On ground flag
     private readonly Offset<short> _parkingBrake = new(0x0BC8); // Parking brake
     private readonly Offset<byte>  _stallWarn = new(0x036C);    // Stall warning flag
@@ -135,10 +138,11 @@ public class FsuipcAdapter : ISimulatorAdapter
 
             _connected = true;
 
-            // Poll at 1 Hz
+            // Poll at 1 Hz. A reconnect after a read error replaces the timer of the lost session.
+            _pollTimer?.Dispose();
             _pollTimer = new System.Timers.Timer(1000);
-            // The timer raises Elapsed on thread-pool threads. A read slower than 1 s can overlap
-            // the next tick.
+            // The timer raises Elapsed on thread-pool threads. A tick that finds the previous read
+            // still running is skipped (see OnPollTick).
             _pollTimer.Elapsed += OnPollTick;
             _pollTimer.Start();
 
@@ -194,8 +198,8 @@ public class FsuipcAdapter : ISimulatorAdapter
                 AltitudeFt = altMslMetres * 3.28084, // metres → feet
 
                 // Altitudes
-                IndicatedAltitudeFt = altMslMetres * 3.28084,
-                PressureAltitudeFt = _indicatedAlt.Value,
+                IndicatedAltitudeFt = _indicatedAlt.Value,
+                PressureAltitudeFt = _pressureAlt.Value * 3.28084, // metres → feet
                 AltitudeAglFt = (altMslMetres - groundAltMetres) * 3.28084,
 
                 // Orientation
@@ -208,7 +212,7 @@ public class FsuipcAdapter : ISimulatorAdapter
                 // Speeds
                 IndicatedAirspeedKts = _ias.Value / 128.0,
                 GroundSpeedKts = _gs.Value / 65536.0 * 1.94384,
-                TrueAirspeedKts = _ias.Value / 128.0,
+                TrueAirspeedKts = _tas.Value / 128.0,
                 VerticalSpeedFpm = _vs.Value / 256.0 * 196.85, // m/s → fpm
                 Mach = _mach.Value / 20480.0,
 
@@ -296,8 +300,8 @@ public class FsuipcAdapter : ISimulatorAdapter
 
             // Autopilot
             fd.AutopilotMaster = _apMaster.Value != 0;
-            fd.AutopilotHeading = _apHeading.Value;
-            fd.AutopilotAltitude = _apAlt.Value / 65536.0; // feet (int32/65536, not uint16)
+            fd.AutopilotHeading = _apHeading.Value * 360.0 / 65536.0;
+            fd.AutopilotAltitude = _apAlt.Value / 65536.0 * 3.28084; // metres → feet
 
             // Weight
             fd.TotalWeightLbs = _totalWeight.Value;
@@ -388,7 +392,7 @@ public class FsuipcAdapter : ISimulatorAdapter
         {
             Log.Error(ex, "FSUIPC read error — connection lost");
             // An FSUIPCException ends the session. Later ticks return null until ConnectAsync runs
-            // again. The poll timer keeps running.
+            // again, which replaces the poll timer.
             _connected = false;
             return null;
         }
@@ -401,8 +405,10 @@ public class FsuipcAdapter : ISimulatorAdapter
 
     private void OnPollTick(object? sender, System.Timers.ElapsedEventArgs e)
     {
-        // Polls at 1 Hz.
-        GetFlightData();
+        // Polls at 1 Hz; a tick that overlaps a slow read is skipped.
+        if (!Monitor.TryEnter(_pollLock)) return;
+        try { GetFlightData(); }
+        finally { Monitor.Exit(_pollLock); }
     }
 
     /// <summary>

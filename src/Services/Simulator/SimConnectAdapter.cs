@@ -279,7 +279,7 @@ public class SimConnectAdapter : ISimulatorAdapter
             {
                 _fuelDiagLogged = true;
                 Log.Warning("[Fuel-Diag] FUEL_TOTAL_QUANTITY_WEIGHT=0 for '{Title}'. wpg={Wpg:F1} tankGallons={TankGal:F1} fuelFlow={Flow:F0} finalFuelLbs={FuelLbs:F0}",
-                    d.AircraftTitle, wpg, tankSum, d.FuelFlowTotalPph, d.FuelTotalWeightLbs);
+                    (object?)req.get("TITLE"), wpg, tankSum, d.FuelFlowTotalPph, d.FuelTotalWeightLbs);
             }
         }
 

@@ -143,9 +143,10 @@ public class SimulatorConnectionManager
         {
             // Retries every 5 seconds only while disconnected, so a dropped simulator is picked up
             // again without user action.
+            // An attempt that connects after StopAutoDetect is disconnected again.
             if (!IsConnected)
             {
-                await TryConnectAsync();
+                if (await TryConnectAsync() && ct.IsCancellationRequested) Disconnect();
             }
             // Cancellation during the delay ends the loop at once instead of waiting out the
             // remaining seconds.
