@@ -559,7 +559,12 @@ public partial class MainWindow
             LogbookList.Children.Clear();
             // The page size of 20 here must match the divisor used in both page count
             // calculations.
-            var response = await _api.GetMyPirepsAsync(_logbookPage, 20);
+            var page = _logbookPage;
+            var response = await _api.GetMyPirepsAsync(page, 20);
+            // A reply for a page left meanwhile is dropped, and the list is cleared again so two
+            // loads of the same page do not both append their rows.
+            if (page != _logbookPage) return;
+            LogbookList.Children.Clear();
             _logbookTotal = response.Total;
             var items = response.Items;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -45,15 +46,15 @@ public partial class MainWindow : Window
         try
         {
             var bookings = await _api.GetBookingsAsync();
-            // The cutoff is taken in UTC, but DateTime.TryParse may give local time depending on
-            // the string's form. The comparison therefore uses whatever Kind the parse yields.
+            // The cutoff is taken in UTC. A timestamp with an offset is parsed to UTC; one without
+            // is taken as UTC.
             var ph24Cutoff = DateTime.UtcNow.AddHours(-24);
             // The list keeps every booking that is neither cancelled nor completed. Cancelled ones
             // stay only if BookedAt parses and falls within the last 24 hours. Completed ones stay
             // per IsRecentCompletedBooking. A booking whose timestamp fails to parse is dropped.
             _bookings = bookings.FindAll(b =>
                 b.Status != "cancelled" && b.Status != "completed" ||
-                (b.Status == "cancelled" && DateTime.TryParse(b.BookedAt, out var cd) && cd > ph24Cutoff) ||
+                (b.Status == "cancelled" && DateTime.TryParse(b.BookedAt, null, DateTimeStyles.AdjustToUniversal, out var cd) && cd > ph24Cutoff) ||
                 (b.Status == "completed" && IsRecentCompletedBooking(b, ph24Cutoff)));
             LstBookings.ItemsSource = _bookings;
             LblNoBookings.Visibility = _bookings.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -70,8 +71,8 @@ public partial class MainWindow : Window
     {
         // UpdatedAt is checked first, with BookedAt as the fallback. A completed booking is shown
         // if either one parses and is newer than the cutoff.
-        if (DateTime.TryParse(booking.UpdatedAt, out var updatedAt) && updatedAt > cutoffUtc) return true;
-        return DateTime.TryParse(booking.BookedAt, out var bookedAt) && bookedAt > cutoffUtc;
+        if (DateTime.TryParse(booking.UpdatedAt, null, DateTimeStyles.AdjustToUniversal, out var updatedAt) && updatedAt > cutoffUtc) return true;
+        return DateTime.TryParse(booking.BookedAt, null, DateTimeStyles.AdjustToUniversal, out var bookedAt) && bookedAt > cutoffUtc;
     }
 
     private void LstBookings_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -95,6 +96,8 @@ public partial class MainWindow : Window
         // An "active" booking (stuck bid) first ends ACARS via LiveEndAsync,
         // then the booking is cancelled.
         bool wasActive = _selectedBooking.Status == "active";
+        // Taken before the awaits, so a booking selected meanwhile is not the one cancelled.
+        var bookingId = _selectedBooking.Id;
         try
         {
             // The button is disabled while the calls are in flight so a second click cannot cancel
@@ -112,7 +115,7 @@ public partial class MainWindow : Window
                     Serilog.Log.Warning(lex, "LiveEnd during stuck-booking cancel failed (non-critical)");
                 }
             }
-            await _api.CancelBookingAsync(_selectedBooking.Id);
+            await _api.CancelBookingAsync(bookingId);
             LblStatus.Text = wasActive
                 ? "Volo bloccato annullato: prenotazione e aereo liberati."
                 : "Prenotazione cancellata.";

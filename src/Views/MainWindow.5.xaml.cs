@@ -30,33 +30,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Abort any existing pre-flight before starting a new one
-        if (_flight.State == Services.Flight.FlightState.PreFlight)
-        {
-            // The booking is read before AbortFlight runs, because the cancel below needs the
-            // abandoned booking's id and status after the flight state has been cleared.
-            var prevBooking = _flight.ActiveBooking;
-            _flight.AbortFlight();
-
-            // Cancel the server booking for the abandoned pre-flight
-            if (prevBooking != null && prevBooking.Id > 0 && prevBooking.Id != booking.Id)
-            {
-                // Only bookings still "booked" or "active" are cancelled, and not when the new
-                // booking has the same id, so reopening the same booking keeps it alive.
-                if (prevBooking.Status == "booked" || prevBooking.Status == "active")
-                {
-                    // The cancel is fire-and-forget so the new pre-flight opens without waiting on
-                    // the network; a failure is only logged and the old booking may stay open on
-                    // the server.
-                    _ = Task.Run(async () =>
-                    {
-                        try { await _api.CancelBookingAsync(prevBooking.Id); }
-                        catch (Exception ex) { Log.Warning(ex, "Failed to cancel previous booking {Id}", prevBooking.Id); }
-                    });
-                }
-            }
-        }
-
         // Check if user is in transit — block new flights
         if (_pilotInTransit)
         {
@@ -84,6 +57,33 @@ public partial class MainWindow : Window
                     $"Non puoi iniziare questo volo.\n{atInfo}\n\nDevi prima effettuare un volo ferry verso l'aeroporto di partenza.",
                     "Aeroporto errato", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
+            }
+        }
+
+        // Abort any existing pre-flight before starting a new one
+        if (_flight.State == Services.Flight.FlightState.PreFlight)
+        {
+            // The booking is read before AbortFlight runs, because the cancel below needs the
+            // abandoned booking's id and status after the flight state has been cleared.
+            var prevBooking = _flight.ActiveBooking;
+            _flight.AbortFlight();
+
+            // Cancel the server booking for the abandoned pre-flight
+            if (prevBooking != null && prevBooking.Id > 0 && prevBooking.Id != booking.Id)
+            {
+                // Only bookings still "booked" or "active" are cancelled, and not when the new
+                // booking has the same id, so reopening the same booking keeps it alive.
+                if (prevBooking.Status == "booked" || prevBooking.Status == "active")
+                {
+                    // The cancel is fire-and-forget so the new pre-flight opens without waiting on
+                    // the network; a failure is only logged and the old booking may stay open on
+                    // the server.
+                    _ = Task.Run(async () =>
+                    {
+                        try { await _api.CancelBookingAsync(prevBooking.Id); }
+                        catch (Exception ex) { Log.Warning(ex, "Failed to cancel previous booking {Id}", prevBooking.Id); }
+                    });
+                }
             }
         }
 

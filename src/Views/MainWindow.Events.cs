@@ -450,6 +450,7 @@ public partial class MainWindow
         {
             BtnTransferRealtime.IsEnabled = false;
             BtnTransferInstant.IsEnabled = false;
+            LblTransferStatus.ClearValue(TextBlock.ForegroundProperty);
             LblTransferStatus.Text = "Trasferimento verso " + icao + "…";
 
             var result = await _api.TransferPilotAsync(icao, "realtime");
@@ -464,6 +465,10 @@ public partial class MainWindow
                 // "???" stands in for the origin only when the last airport is unknown; it is used
                 // only in the banner text.
                 StartTransitCountdown(_pilotLastAirport ?? "???", icao, result.EtaMinutes * 60);
+                // An earlier cancel may have hidden the button, and a new outbound transit can be
+                // cancelled.
+                BtnCancelTransit.Visibility = Visibility.Visible;
+                BtnCancelTransit.IsEnabled = true;
                 UpdatePilotLocationLabel();
             }
             else
@@ -506,8 +511,7 @@ public partial class MainWindow
                 if (!est.CanAfford)
                 {
                     LblTransferStatus.Text = "⚠️ Saldo insufficiente per il trasferimento istantaneo.";
-                    // The red brush set here is never reset on this label, so later messages keep
-                    // the red colour.
+                    // The red brush set here is cleared when a transfer is next attempted.
                     LblTransferStatus.Foreground = FindResource("RedBrush") as System.Windows.Media.Brush ?? LblTransferStatus.Foreground;
                     return;
                 }
@@ -524,6 +528,7 @@ public partial class MainWindow
         {
             BtnTransferRealtime.IsEnabled = false;
             BtnTransferInstant.IsEnabled = false;
+            LblTransferStatus.ClearValue(TextBlock.ForegroundProperty);
             LblTransferStatus.Text = "Trasferimento istantaneo verso " + icao + "…";
 
             var result = await _api.TransferPilotAsync(icao, "instant");

@@ -765,11 +765,16 @@ public partial class MainWindow
 
             var depIcao   = _selectedBooking.DepartureIcao ?? "DEP";
             var arrIcao   = _selectedBooking.ArrivalIcao   ?? "ARR";
+            // The arrival comes from the plan, looked up on the server when the plan has none. NaN
+            // leaves the map without a route.
+            await EnsureArrivalCoordinatesAsync();
+            var aLat = _flight.PlanData?.ArrivalLat ?? double.NaN;
+            var aLon = _flight.PlanData?.ArrivalLon ?? double.NaN;
 
             // Invariant culture forces a dot as the decimal separator. A comma would split a
             // number into two JS arguments.
             var script = $"setRoute({oLat.ToString(System.Globalization.CultureInfo.InvariantCulture)}, {oLon.ToString(System.Globalization.CultureInfo.InvariantCulture)}, " +
-                         $"'{EscapeJs(depIcao)}', {oLat.ToString(System.Globalization.CultureInfo.InvariantCulture)}, {oLon.ToString(System.Globalization.CultureInfo.InvariantCulture)}, " +
+                         $"'{EscapeJs(depIcao)}', {aLat.ToString(System.Globalization.CultureInfo.InvariantCulture)}, {aLon.ToString(System.Globalization.CultureInfo.InvariantCulture)}, " +
                          $"'{EscapeJs(arrIcao)}')";
             await MapWebView.ExecuteScriptAsync(script);
         }

@@ -258,6 +258,10 @@ public partial class MainWindow : Window
             TxtAtcFrequencies.Text = "Inserisci DEP e/o ARR ICAO (4 lettere).";
             return;
         }
+        // The other box, unless it also holds four letters, is ignored, so a partial entry
+        // matches no station.
+        if (dep.Length != 4) dep = "";
+        if (arr.Length != 4) arr = "";
 
         TxtAtcFrequencies.Text = $"Loading live frequencies from {network}...";
         try
