@@ -197,8 +197,8 @@ public partial class MainWindow
     private async void BtnUpdate_Click(object sender, RoutedEventArgs e)
     {
         // The version is fetched again instead of reusing the banner's result, so the download
-        // always targets the current release. No try block surrounds this call, so a network
-        // failure here is not caught.
+        // always targets the current release. No try block is needed: CheckClientVersionAsync and
+        // DownloadAndApplyAsync catch their own failures and answer null or false.
         var info = await _api.CheckClientVersionAsync();
         var newer = UpdateService.CheckUpdate(info);
         if (newer == null) return;

@@ -647,8 +647,8 @@ public partial class MainWindow
 
     private async void BtnCancelTransit_Click(object sender, RoutedEventArgs e)
     {
-        // Relies on the local flag. A transit restored through UpdateTransitBanner does not set
-        // _pilotInTransit, so this click is ignored in that case.
+        // Relies on the local flag, which the dashboard sets from the server's transit state before
+        // UpdateTransitBanner runs.
         if (!_pilotInTransit) return;
 
         var confirm = MessageBox.Show(
