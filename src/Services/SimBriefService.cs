@@ -41,11 +41,6 @@ public class SimBriefService
             var url = $"{BaseUrl}?{idParam}={Uri.EscapeDataString(usernameOrId.Trim())}&json=1";
 
             var json = await _http.GetStringAsync(url);
-            var jsonOpts = new JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true,
-                NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
-            };
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
@@ -75,9 +70,9 @@ public class SimBriefService
                     Serilog.Log.Debug("SimBrief raw initial_altitude: {Val}", initAltRaw.ToString());
                 // Airline code and number are joined without a separator, so "ABC" and "123" give
                 // "ABC123". If the airline code is missing, only the number remains.
-                ofp.FlightNumber = gen.TryGetProperty("icao_airline", out var fn) ? SafeStr(fn) : "";
-                if (gen.TryGetProperty("flight_number", out var fn2))
-                    ofp.FlightNumber += SafeStr(fn2);
+                ofp.FlightNumber = gen.TryGetProperty("icao_airline", out var airline) ? SafeStr(airline) : "";
+                if (gen.TryGetProperty("flight_number", out var flightNumber))
+                    ofp.FlightNumber += SafeStr(flightNumber);
                 // Read cruise first, fall back to initial if the first is
                 // missing or 0.
                 if (gen.TryGetProperty("cruise_altitude", out var craAlt))
@@ -380,12 +375,12 @@ public class SimBriefService
                         .Trim();
         // The result is negative if the original text contains an uppercase S or W or starts with
         // '-', and positive otherwise. So "W8.5" gives -8.5 and "41.2N" gives 41.2.
-        var sign = s.IndexOf('S') >= 0 || s.IndexOf('W') >= 0
+        var isNegative = s.IndexOf('S') >= 0 || s.IndexOf('W') >= 0
                    || s.StartsWith("-", StringComparison.Ordinal);
         if (double.TryParse(stripped.Replace(',', '.'),
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var d3))
-            return sign ? -Math.Abs(d3) : Math.Abs(d3);
+            return isNegative ? -Math.Abs(d3) : Math.Abs(d3);
         // Null rather than 0, so an unreadable coordinate cannot be mistaken for the equator or
         // the prime meridian.
         return null;

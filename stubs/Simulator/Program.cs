@@ -61,7 +61,7 @@ await Task.Delay(Timeout.Infinite);
 return 0;
 
 // The values of the last frame whose time has come.
-Dictionary<string, JsonElement> Now()
+Dictionary<string, JsonElement> CurrentValues()
 {
     var now = clock.Elapsed.TotalSeconds;
     return frames.LastOrDefault(f => f.T <= now).Values ?? new();
@@ -85,7 +85,7 @@ string Answer(string line)
 {
     var parts = line.Split(' ', 2);
     var (verb, arg) = (parts[0], parts.Length > 1 ? parts[1] : "");
-    var values = Now();
+    var values = CurrentValues();
     string Value(string key) => values.TryGetValue(key, out var v) ? v.GetRawText() : "null";
     return verb switch
     {
@@ -128,7 +128,7 @@ async Task StreamDatarefs(UdpClient udp)
     {
         await Task.Delay(10);
         var now = clock.Elapsed.TotalSeconds;
-        var values = Now();
+        var values = CurrentValues();
         lock (subscriptions)
         {
             foreach (var client in subscriptions.Where(s => s.Value.Due <= now).GroupBy(s => s.Key.Client))

@@ -289,7 +289,7 @@ public class ApiService : IDisposable
     // ─── Ferry Flights ──────────────────────────────────────
 
     /// <summary>
-    /// 5.1 Offene Nicht-Pax-Ueberfuehrungen, nach Standort.
+    /// Offene Nicht-Pax-Ueberfuehrungen, nach Standort.
     /// </summary>
     public async Task<FerryListResponse> GetFerriesAsync(string? fromIcao = null)
     {
@@ -301,57 +301,57 @@ public class ApiService : IDisposable
     }
 
     /// <summary>
-    /// 5.2 Offenen Ueberfuehrungsflug als eigenen Flug uebernehmen.
+    /// Offenen Ueberfuehrungsflug als eigenen Flug uebernehmen.
     /// </summary>
     public async Task<FerryBookResponse> BookFerryAsync(int ferryId) =>
         await PostAsync<FerryBookResponse>($"/ferry/{ferryId}/book", new { });
 
     /// <summary>
-    /// 5.3 Transit-Entscheidung: gesperrter Jet stationiert → weiterschicken oder
+    /// Transit-Entscheidung: gesperrter Jet stationiert → weiterschicken oder
     /// 'Bleiben & Einchecken'.
     /// </summary>
     public async Task<TransitResponse> GetTransitAsync() =>
         await GetAsync<TransitResponse>("/ferry/transit");
 
     /// <summary>
-    /// 5.4 Pilot-Transfer zu einem anderen Standort.
+    /// Pilot-Transfer zu einem anderen Standort.
     /// </summary>
     public async Task<TransferResponse> TransferPilotAsync(string toIcao, string mode = "realtime") =>
         await PostAsync<TransferResponse>("/ferry/transfer", new { to_icao = toIcao, mode });
 
     /// <summary>
-    /// 5.9 Standorte mit Jet-Zahl — fuer die Ferry-Sicht.
+    /// Standorte mit Jet-Zahl — fuer die Ferry-Sicht.
     /// </summary>
     public async Task<AirportAircraftListResponse> GetAirportsWithAircraftAsync() =>
         await GetAsync<AirportAircraftListResponse>("/ferry/airports");
 
     /// <summary>
-    /// 5.10 Jets an einem Standort — fuer den Startort-Dropdown beim Ueberstellungs-Wunsch.
+    /// Jets an einem Standort — fuer den Startort-Dropdown beim Ueberstellungs-Wunsch.
     /// </summary>
     public async Task<AircraftAtAirportListResponse> GetAircraftAtAirportAsync(string icao) =>
         await GetAsync<AircraftAtAirportListResponse>("/ferry/airports/" + Uri.EscapeDataString(icao) + "/aircraft");
 
-    /// <summary>5.11 Jet zur Ueberstellung anbieten; to_icao='' = intern.</summary>
+    /// <summary>Jet zur Ueberstellung anbieten; to_icao='' = intern.</summary>
     public async Task<FerryRequestResponse> CreateFerryRequestAsync(int aircraftId, string? toIcao = null, string mode = "request") =>
         await PostAsync<FerryRequestResponse>("/ferry/request", new { aircraft_id = aircraftId, to_icao = toIcao ?? "", mode });
 
-    /// <summary>5.12 Leerposition-Schaetzung VOR dem Anlegen.</summary>
+    /// <summary>Leerposition-Schaetzung VOR dem Anlegen.</summary>
     public async Task<FerryEstimateResponse> EstimateFerryAsync(int aircraftId, string toIcao, string mode) =>
         await PostAsync<FerryEstimateResponse>("/ferry/estimate", new { aircraft_id = aircraftId, to_icao = toIcao ?? "", mode });
 
-    /// <summary>5.13 Transit auf dem gesperrten Jet abbrechen.</summary>
+    /// <summary>Transit auf dem gesperrten Jet abbrechen.</summary>
     public async Task<CancelTransitResponse> CancelTransitAsync() =>
         await PostAsync<CancelTransitResponse>("/ferry/transit/cancel", new { });
 
-    /// <summary>5.7 Eigene (noch gebuchte) Ueberfuehrung abbrechen.</summary>
+    /// <summary>Eigene (noch gebuchte) Ueberfuehrung abbrechen.</summary>
     public async Task<CancelFerryResponse> CancelFerryAsync(int ferryId) =>
         await PostAsync<CancelFerryResponse>($"/ferry/{ferryId}/cancel", new { });
 
-    /// <summary>5.16 Ausstehende Ueberstellungswuensche des Piloten.</summary>
+    /// <summary>Ausstehende Ueberstellungswuensche des Piloten.</summary>
     public async Task<MyFerryRequestsResponse> GetMyFerryRequestsAsync() =>
         await GetAsync<MyFerryRequestsResponse>("/ferry/my-requests");
 
-    /// <summary>3.12 Leerposition-Schaetzung fuer den Pilot-Wechsel zu einem anderen Standort.</summary>
+    /// <summary>Leerposition-Schaetzung fuer den Pilot-Wechsel zu einem anderen Standort.</summary>
     public async Task<TransferEstimateResponse> EstimateTransferAsync(string toIcao) =>
         await PostAsync<TransferEstimateResponse>("/ferry/transfer/estimate", new { to_icao = toIcao });
 
@@ -530,17 +530,17 @@ public class ApiService : IDisposable
         // There are three guarded attempts with waits of 1 s and then 2 s, followed by a final
         // unguarded call whose exception reaches the caller. For example, a 503 on every try gives
         // four posts in total and about 3 s of delay.
-        for (int attempt = 1; attempt <= 3; attempt++)
+        for (int attempt = 1; attempt <= MaxRetries; attempt++)
         {
             try
             {
                 return await PostAsync<T>(endpoint, body, timeout: timeout);
             }
-            catch (HttpRequestException ex) when (attempt < 3 && IsClientError(ex))
+            catch (HttpRequestException ex) when (attempt < MaxRetries && IsClientError(ex))
             {
                 throw; // 4xx: retry hilft nie (Token weg, Validierung …) → sofort durchreichen
             }
-            catch (Exception ex) when (attempt < 3)
+            catch (Exception ex) when (attempt < MaxRetries)
             {
                 Serilog.Log.Warning("API {Endpoint} attempt {Attempt} failed: {Msg}", endpoint, attempt, ex.Message);
                 await Task.Delay(delay);
@@ -725,9 +725,9 @@ public class ApiService : IDisposable
         {
             if (!resp.IsSuccessStatusCode)
             {
-                var body2 = await resp.Content.ReadAsStringAsync();
-                Serilog.Log.Warning("POST {Endpoint} failed ({Code}): {Body}", endpoint, (int)resp.StatusCode, body2);
-                throw new HttpRequestException(ExtractServerMessage(body2) ?? $"HTTP {(int)resp.StatusCode}", null, resp.StatusCode);
+                var errorBody = await resp.Content.ReadAsStringAsync();
+                Serilog.Log.Warning("POST {Endpoint} failed ({Code}): {Body}", endpoint, (int)resp.StatusCode, errorBody);
+                throw new HttpRequestException(ExtractServerMessage(errorBody) ?? $"HTTP {(int)resp.StatusCode}", null, resp.StatusCode);
             }
             var respBody = await resp.Content.ReadAsStringAsync();
             // The response body is logged only for PIREP endpoints and is cut to 2000 characters.
@@ -775,10 +775,10 @@ public class ApiService : IDisposable
         var message = timestamp + bodyJson;
         // The access token is the HMAC key, so the signature changes whenever the token is
         // refreshed.
-        var preimage = Encoding.UTF8.GetBytes(_accessToken);
+        var key = Encoding.UTF8.GetBytes(_accessToken);
         var data = Encoding.UTF8.GetBytes(message);
 
-        var hash = HMACSHA256.HashData(preimage, data);
+        var hash = HMACSHA256.HashData(key, data);
         // Lowercase-hex ohne Trenner.
         var sig = Convert.ToHexString(hash).ToLowerInvariant();
 

@@ -68,7 +68,7 @@ public class RuleEngine
     // rejected takeoff).
     // ==============================================================
     private int _beaconOffTicks;
-    private int _landingLightOffTicks;
+    private int _landingLightBreachTicks;
 
     private DateTime? _taxiInGraceUntil;
     private DateTime? _taxiOutGraceUntil;
@@ -98,7 +98,7 @@ public class RuleEngine
         _beaconCount = 0;
         _landingLightCount = 0;
         _beaconOffTicks = 0;
-        _landingLightOffTicks = 0;
+        _landingLightBreachTicks = 0;
         _taxiInGraceUntil = null;
         _taxiOutGraceUntil = null;
         _taxiSpeedDebounceTicks = 0;
@@ -300,41 +300,41 @@ public class RuleEngine
         {
             // This is the lower bound of the window (limit minus 1500) and is used by the
             // lights-off check.
-            var highAlt = LandingLightsAltFt - 1500;
+            var lowerBoundFt = LandingLightsAltFt - 1500;
             // This is the upper bound of the window (limit plus 1500) and is used by the lights-on
             // check.
-            var lowAlt  = LandingLightsAltFt + 1500;
+            var upperBoundFt = LandingLightsAltFt + 1500;
             // Triggers violation if Landing light is off low or opposite
-            bool isLowWithoutLights  = (d.AltitudeFt < highAlt && !d.LightLanding);
+            bool isLowWithoutLights  = (d.AltitudeFt < lowerBoundFt && !d.LightLanding);
             // The lights-on breach counts only when GearPosition equals 1. With any other value,
             // lights on above the window are not flagged.
-            bool isHighWithLights    = (d.AltitudeFt > lowAlt   && d.LightLanding && d.GearPosition == 1);
+            bool isHighWithLights    = (d.AltitudeFt > upperBoundFt && d.LightLanding && d.GearPosition == 1);
             if (isLowWithoutLights || isHighWithLights)
             {
-                _landingLightOffTicks++;
+                _landingLightBreachTicks++;
                 // Both breach kinds share one counter and one event type. Switching from one
                 // breach to the other without a clean tick in between does not restart the count.
-                if (_landingLightOffTicks >= LightGraceTicks)
+                if (_landingLightBreachTicks >= LightGraceTicks)
                 {
                     var value   = $"{d.AltitudeFt:F0}";
                     // If both conditions could hold at once, the lights-off text takes precedence.
                     var details = isLowWithoutLights
-                        ? $"Landing lights off below {highAlt} ft"
-                        : $"Landing lights on above {lowAlt} ft";
+                        ? $"Landing lights off below {lowerBoundFt} ft"
+                        : $"Landing lights on above {upperBoundFt} ft";
                     var v = TryEmit(FlightEventType.LandingLightViolation, d, phase, value, details);
                     if (v is not null) { events.Add(v); _landingLightCount++; }
                 }
             }
             else
             {
-                _landingLightOffTicks = 0;
+                _landingLightBreachTicks = 0;
                 _activeViolations.Remove(FlightEventType.LandingLightViolation);
             }
         }
         else
         {
             // Reset when initial condition fails or rule disabled
-            _landingLightOffTicks = 0;
+            _landingLightBreachTicks = 0;
             _activeViolations.Remove(FlightEventType.LandingLightViolation);
         }
         return events;

@@ -377,11 +377,11 @@ public class FsuipcAdapter : ISimulatorAdapter
             }
 
             // Touchdown VS — m/s × 256 converted to ft/min, truncated.
-            int rawLandingMs = _landingVs.Value;
+            int rawLandingVs = _landingVs.Value;
             // Result is feet per minute: m/s × 60 × 3.28084, with the ×256 scaling removed.
             // Example: raw -768 is -3 m/s, which gives -590.55 and truncates toward zero to -590
             // fpm. The 60L keeps the multiply in 64-bit before it becomes double.
-            fd.TouchdownVsFpm = Math.Truncate(rawLandingMs * 60L * 3.28084 / 256.0);
+            fd.TouchdownVsFpm = Math.Truncate(rawLandingVs * 60L * 3.28084 / 256.0);
 
             // Subscribers run on the caller's thread. For polled reads that is a timer thread-pool
             // thread, not the UI thread.

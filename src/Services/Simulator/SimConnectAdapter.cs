@@ -418,7 +418,7 @@ public class SimConnectAdapter : ISimulatorAdapter
             // The offset holds the last touchdown vertical speed in m/s × 256. The product is
             // taken in long and then truncated toward zero. For example, raw -512 gives -512 × 60
             // × 3.28084 / 256 = -393.7, which becomes -393 ft/min.
-            d.TouchdownVsFpm = Math.Truncate(((long)rawLandingVs * 60L * 3.28084) / 256.0);
+            d.TouchdownVsFpm = Math.Truncate(rawLandingVs * 60L * 3.28084 / 256.0);
         }
         else
         {
