@@ -48,14 +48,14 @@ public partial class MainWindow : Window
             var bookings = await _api.GetBookingsAsync();
             // The cutoff is taken in UTC. A timestamp with an offset is parsed to UTC; one without
             // is taken as UTC.
-            var ph24Cutoff = DateTime.UtcNow.AddHours(-24);
+            var cutoffUtc = DateTime.UtcNow.AddHours(-24);
             // The list keeps every booking that is neither cancelled nor completed. Cancelled ones
             // stay only if BookedAt parses and falls within the last 24 hours. Completed ones stay
             // per IsRecentCompletedBooking. A booking whose timestamp fails to parse is dropped.
             _bookings = bookings.FindAll(b =>
                 b.Status != "cancelled" && b.Status != "completed" ||
-                (b.Status == "cancelled" && DateTime.TryParse(b.BookedAt, null, DateTimeStyles.AdjustToUniversal, out var cd) && cd > ph24Cutoff) ||
-                (b.Status == "completed" && IsRecentCompletedBooking(b, ph24Cutoff)));
+                (b.Status == "cancelled" && DateTime.TryParse(b.BookedAt, null, DateTimeStyles.AdjustToUniversal, out var cd) && cd > cutoffUtc) ||
+                (b.Status == "completed" && IsRecentCompletedBooking(b, cutoffUtc)));
             LstBookings.ItemsSource = _bookings;
             LblNoBookings.Visibility = _bookings.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -109,8 +109,8 @@ public partial class MainWindow : System.Windows.Window
 
         // Determine ferry mode from the dropdown
         var mode = "request"; // default = free
-        if (CmbFerryReqMode.SelectedItem is System.Windows.Controls.ComboBoxItem itemR
-            && itemR.Tag is string modeTag)
+        if (CmbFerryReqMode.SelectedItem is System.Windows.Controls.ComboBoxItem modeItem
+            && modeItem.Tag is string modeTag)
             mode = modeTag;
 
         try
@@ -177,8 +177,8 @@ public partial class MainWindow : System.Windows.Window
         // Guards against selection events raised before the label has been created.
         if (LblFerryEstimate is null) return;
         var mode = "request";
-        if (CmbFerryReqMode.SelectedItem is System.Windows.Controls.ComboBoxItem itemE
-            && itemE.Tag is string modeTag)
+        if (CmbFerryReqMode.SelectedItem is System.Windows.Controls.ComboBoxItem modeItem
+            && modeItem.Tag is string modeTag)
             mode = modeTag;
 
         // Free mode: gratis, no API call needed

@@ -160,7 +160,7 @@ public partial class MainWindow
         _updateCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };
         // This timer is created anew on each ShowApp. Logout stops the old one, so a later login
         // does not leave two timers running.
-        _updateCheckTimer.Tick += async (_, _2) =>
+        _updateCheckTimer.Tick += async (_, _) =>
         {
             await CheckForUpdateAsync();
         };
@@ -320,7 +320,7 @@ public partial class MainWindow
         if (_bannerItems.Count > 1)
         {
             _bannerCycleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-            _bannerCycleTimer.Tick += (_, _2) =>
+            _bannerCycleTimer.Tick += (_, _) =>
             {
                 // The timer fires only once per banner. It stops itself, and ShowNextBanner
                 // creates a new one for the next item.
@@ -405,7 +405,7 @@ public partial class MainWindow
             {
                 var displayName = simType.ToDisplayName();
                 // Warning when FSUIPC is not connected
-                if (_sim.ActiveAdapter is SimConnectAdapter s2 && !s2.IsFsuipcConnected)
+                if (_sim.ActiveAdapter is SimConnectAdapter simConnect && !simConnect.IsFsuipcConnected)
                 {
                     LblSim.Text = $"● {displayName} — FSUIPC mancante";
                     LblSim.Foreground = (Brush)FindResource("YellowBrush");
@@ -557,10 +557,8 @@ public partial class MainWindow
         {
             // The list is cleared before the await, so it stays empty if the request fails.
             LogbookList.Children.Clear();
-            // The page size of 20 here must match the divisor used in both page count
-            // calculations.
             var page = _logbookPage;
-            var response = await _api.GetMyPirepsAsync(page, 20);
+            var response = await _api.GetMyPirepsAsync(page, LogbookPerPage);
             // A reply for a page left meanwhile is dropped, and the list is cleared again so two
             // loads of the same page do not both append their rows.
             if (page != _logbookPage) return;
@@ -606,7 +604,7 @@ public partial class MainWindow
 
             // The page count never falls below 1. For example, 0 flights gives "Page 1 / 1", and
             // 41 flights gives ceil(41 / 20.0) = 3 pages.
-            var totalPages = Math.Max(1, (int)Math.Ceiling(_logbookTotal / 20.0));
+            var totalPages = Math.Max(1, (int)Math.Ceiling((double)_logbookTotal / LogbookPerPage));
             LblLogbookPage.Text = $"Page {_logbookPage} / {totalPages}";
             BtnLogbookPrev.IsEnabled = _logbookPage > 1;
             BtnLogbookNext.IsEnabled = _logbookPage < totalPages;
@@ -640,7 +638,7 @@ public partial class MainWindow
     {
         // This uses the total from the last load, so the Next button is limited by the count seen
         // at that time.
-        var totalPages = Math.Max(1, (int)Math.Ceiling(_logbookTotal / 20.0));
+        var totalPages = Math.Max(1, (int)Math.Ceiling((double)_logbookTotal / LogbookPerPage));
         if (_logbookPage < totalPages) { _logbookPage++; _ = LoadLogbook(); }
     }
 

@@ -41,10 +41,10 @@ public partial class MainWindow : Window
 
         // Airport validation: block booking if pilot is not at departure airport
         // or the pilot's position is unknown
-        var isVirtualFerry = ComputeBookingIsVirtual(booking);
-        // Free flights and virtual ferries skip the position check; every other booking needs a
+        var isVirtualBooking = ComputeBookingIsVirtual(booking);
+        // Free flights and virtual bookings skip the position check; every other booking needs a
         // known last airport equal to the departure ICAO, compared without case.
-        if (!booking.IsFreeFlight && !isVirtualFerry)
+        if (!booking.IsFreeFlight && !isVirtualBooking)
         {
             if (string.IsNullOrEmpty(_pilotLastAirport) ||
                 !string.Equals(_pilotLastAirport, booking.DepartureIcao, StringComparison.OrdinalIgnoreCase))
@@ -446,9 +446,9 @@ public partial class MainWindow : Window
 
     private async void BtnRouteNextPage_Click(object sender, RoutedEventArgs e)
     {
-        // The page size is 20 to match the size passed to SearchRoutesAsync. Example: 41 routes
+        // The page size matches the size passed to SearchRoutesAsync. Example: 41 routes
         // give 3 pages; 0 routes give 0 here, so Next does nothing.
-        var totalPages = (int)Math.Ceiling(_routeSearchTotal / 20.0);
+        var totalPages = (int)Math.Ceiling((double)_routeSearchTotal / RouteSearchPerPage);
         if (_routeSearchPage >= totalPages) return;
         _routeSearchPage++;
         await SearchRoutes();
@@ -476,7 +476,7 @@ public partial class MainWindow : Window
                 string.IsNullOrEmpty(depIcao) ? null : depIcao,
                 string.IsNullOrEmpty(arrIcao) ? null : arrIcao,
                 _routeSearchPage,
-                20,
+                RouteSearchPerPage,
                 myRatings,
                 availableOnly);
 
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
 
             // At least one page is shown so the label reads "1/1" even when the search returns
             // nothing.
-            var totalPages = Math.Max(1, (int)Math.Ceiling(_routeSearchTotal / 20.0));
+            var totalPages = Math.Max(1, (int)Math.Ceiling((double)_routeSearchTotal / RouteSearchPerPage));
             LblRoutePage.Text = $"Pagina {_routeSearchPage}/{totalPages}  ({_routeSearchTotal} rotte)";
             BtnRoutePrevPage.IsEnabled = _routeSearchPage > 1;
             BtnRouteNextPage.IsEnabled = _routeSearchPage < totalPages;

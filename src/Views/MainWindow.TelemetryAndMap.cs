@@ -26,9 +26,7 @@ public partial class MainWindow
         {
             // A null result while tracking leaves data null, and the sim is not polled as a
             // fallback. The telemetry, fuel and live-map steps below then skip this tick.
-            var trackingData = _flight.Tick();
-            if (trackingData != null)
-                data = trackingData;
+            data = _flight.Tick();
         }
         else
         {
@@ -219,35 +217,35 @@ public partial class MainWindow
         
         // The descent target is arrival elevation plus 2000 ft, and an unknown elevation counts as
         // 0. For example, a 500 ft field gives a 2500 ft target.
-        double arrivalElevationFt = Math.Max(0, _arrivalAirportElevationFt ?? 0) + 2000.0;
-        double aglFt = Math.Max(0, d.IndicatedAltitudeFt - arrivalElevationFt);
+        double descentTargetFt = Math.Max(0, _arrivalAirportElevationFt ?? 0) + 2000.0;
+        double heightAboveTargetFt = Math.Max(0, d.IndicatedAltitudeFt - descentTargetFt);
         // A 5 nm margin is subtracted from the remaining distance before the descent distance.
         double optimisticNm = Math.Max(0, remainingNm.Value - 5.0);
         // 6076.12 ft per nm times tan 3° gives about 318.4 ft lost per nm on a 3° path, so the
         // result is in nm of descent. For example, 32500 ft above the target needs about 102 nm.
-        double descentRateFpm = 6076.12 * Math.Tan(3.0 * Math.PI / 180.0);
-        double descentDistanceNm = aglFt / descentRateFpm;
+        double descentFtPerNm = 6076.12 * Math.Tan(3.0 * Math.PI / 180.0);
+        double descentDistanceNm = heightAboveTargetFt / descentFtPerNm;
 
         // Worked case: 200 nm remaining minus the 5 nm margin is 195, and 195 minus 102 leaves top
         // of descent 93 nm ahead. At 450 kt that is about 12 minutes, shown as "12m".
-        double topRemainingNm = optimisticNm - descentDistanceNm;
+        double distanceToTodNm = optimisticNm - descentDistanceNm;
 
         string todDist;
         string todTime;
 
         // Zero or negative means the aircraft is at or past top of descent, so both fields show
         // "NOW".
-        if (topRemainingNm <= 0)
+        if (distanceToTodNm <= 0)
         {
             todDist = "NOW";
             todTime = "NOW";
         }
         else
         {
-            todDist = $"{topRemainingNm:F0}";
+            todDist = $"{distanceToTodNm:F0}";
             if (arrGs >= 30)
             {
-                double todMinutes = (topRemainingNm / arrGs) * 60.0;
+                double todMinutes = (distanceToTodNm / arrGs) * 60.0;
 
                 todTime = FormatMinutes(todMinutes);
             }
@@ -413,7 +411,7 @@ public partial class MainWindow
             return;
         }
 
-        if (_selectedBooking is { } freeCheckBooking && ComputeBookingIsVirtual(freeCheckBooking))
+        if (_selectedBooking is { } virtualBooking && ComputeBookingIsVirtual(virtualBooking))
         {
             SetCheckItem(ChkPosition, "Posizione (evento/tour: spostamento disattivato)", true);
             return;
@@ -421,9 +419,9 @@ public partial class MainWindow
 
         // Risolvi ICAO partenza: dal piano SimBrief o dalla prenotazione selezionata.
         var dep = _flight.PlanData?.DepartureIcao;
-        var depBkp = _selectedBooking?.DepartureIcao;
+        var bookingDep = _selectedBooking?.DepartureIcao;
         var depIcao = (!string.IsNullOrWhiteSpace(dep) ? dep :
-                       !string.IsNullOrWhiteSpace(depBkp) ? depBkp : "")
+                       !string.IsNullOrWhiteSpace(bookingDep) ? bookingDep : "")
                       .Trim().ToUpperInvariant();
         if (string.IsNullOrEmpty(depIcao))
         {

@@ -169,8 +169,7 @@ public partial class MainWindow : Window
         // The token limits the request to 10 seconds. A timeout surfaces as an exception to the
         // caller's catch.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var body = await _metarHttp.GetStringAsync(url, cts.Token);
-        return body;
+        return await _metarHttp.GetStringAsync(url, cts.Token);
     }
 
     private void StartMetarAutoRefresh()
